@@ -8,7 +8,7 @@ using System.Windows.Shapes;
 using System.ComponentModel;
 using System.Diagnostics;
 using Microsoft.Win32;
-using UpdaterLab.Licensing;
+using FenviTro.Licensing;
 using WpfApplication = System.Windows.Application;
 using WpfPoint = System.Windows.Point;
 using WpfRectangle = System.Windows.Shapes.Rectangle;
