@@ -226,7 +226,6 @@ public sealed class DatabaseSessionService
             File.Delete(_sessionFilePath);
         }
 
-
         _sessionToken = null;
         UserId = null;
         LicenseName = null;
