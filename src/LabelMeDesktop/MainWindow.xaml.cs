@@ -269,7 +269,16 @@ public partial class MainWindow : Window
         }
 
         CancelCurrentDrawing();
-        LoadImage(dialog.FileName, clearShapes: true);
+        try
+        {
+            LoadImage(dialog.FileName, clearShapes: true);
+        }
+        catch (Exception ex)
+        {
+            SetStatus("이미지 열기 실패: " + ex.Message);
+            return;
+        }
+
         _jsonPath = DefaultJsonPath(Path.GetFileNameWithoutExtension(dialog.FileName));
         SetStatus("이미지를 불러왔습니다. 그리기 도구를 선택하세요.");
     }
