@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using Microsoft.Win32;
 using FenviTro.Licensing;
-using WpfApplication = System.Windows.Application;
 using WpfPoint = System.Windows.Point;
 using WpfRectangle = System.Windows.Shapes.Rectangle;
 using WpfButton = System.Windows.Controls.Button;
@@ -41,7 +40,7 @@ public partial class MainWindow : Window
 
     private AnnotationShapeType _drawingTool = AnnotationShapeType.Rectangle;
     private WpfPoint? _dragStart;
-    private global::System.Windows.Shapes.Shape? _dragPreview;
+    private Shape? _dragPreview;
     private WpfPoint? _polygonCursor;
     private string _imageOutputDirectory = "";
     private string _jsonOutputDirectory = "";
@@ -248,7 +247,7 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(directory);
             Process.Start(new ProcessStartInfo("explorer.exe", directory) { UseShellExecute = true });
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or UnauthorizedAccessException or IOException)
+        catch (Exception ex) when (ex is Win32Exception or UnauthorizedAccessException or IOException)
         {
             SetStatus("폴더를 열 수 없습니다: " + ex.Message);
         }
@@ -672,7 +671,7 @@ public partial class MainWindow : Window
             _shapes.Clear();
         }
 
-        ImageInfoText.Text = $"{System.IO.Path.GetFileName(path)}  {bitmap.PixelWidth} × {bitmap.PixelHeight}";
+        ImageInfoText.Text = $"{Path.GetFileName(path)}  {bitmap.PixelWidth} × {bitmap.PixelHeight}";
         RenderShapes();
     }
 
@@ -741,10 +740,10 @@ public partial class MainWindow : Window
             polygonPreview.Add(_polygonCursor.Value);
         }
 
-        OverlayCanvas.Children.Add(new System.Windows.Shapes.Polyline
+        OverlayCanvas.Children.Add(new Polyline
         {
             Points = polygonPreview,
-            Stroke = System.Windows.Media.Brushes.DeepSkyBlue,
+            Stroke = Brushes.DeepSkyBlue,
             StrokeThickness = 2,
             StrokeDashArray = [4, 3],
             Fill = new SolidColorBrush(WpfColor.FromArgb(25, 0, 191, 255)),
@@ -752,13 +751,13 @@ public partial class MainWindow : Window
 
         foreach (var point in _polygonPoints)
         {
-            OverlayCanvas.Children.Add(CreatePointMarker(point, System.Windows.Media.Brushes.DeepSkyBlue, size: 7));
+            OverlayCanvas.Children.Add(CreatePointMarker(point, Brushes.DeepSkyBlue, size: 7));
         }
     }
 
-    private global::System.Windows.Shapes.Shape CreateRenderedShape(AnnotationShape shape, bool selected)
+    private Shape CreateRenderedShape(AnnotationShape shape, bool selected)
     {
-        var stroke = selected ? System.Windows.Media.Brushes.DeepSkyBlue : System.Windows.Media.Brushes.LimeGreen;
+        var stroke = selected ? Brushes.DeepSkyBlue : Brushes.LimeGreen;
         var fill = new SolidColorBrush(selected
             ? WpfColor.FromArgb(45, 36, 116, 229)
             : WpfColor.FromArgb(30, 50, 205, 50));
@@ -779,7 +778,7 @@ public partial class MainWindow : Window
 
         if (shape.ShapeType == AnnotationShapeType.Polygon)
         {
-            return new global::System.Windows.Shapes.Polygon
+            return new Polygon
             {
                 Points = new PointCollection(shape.Points),
                 Stroke = stroke,
@@ -807,7 +806,7 @@ public partial class MainWindow : Window
             Child = new System.Windows.Controls.TextBlock
             {
                 Text = shape.Label,
-                Foreground = System.Windows.Media.Brushes.White,
+                Foreground = Brushes.White,
                 FontSize = 12,
             },
         };
@@ -819,7 +818,7 @@ public partial class MainWindow : Window
 
     private static WpfRectangle CreateRectangle(bool preview, bool selected = false) => new()
     {
-        Stroke = preview || selected ? System.Windows.Media.Brushes.DeepSkyBlue : System.Windows.Media.Brushes.LimeGreen,
+        Stroke = preview || selected ? Brushes.DeepSkyBlue : Brushes.LimeGreen,
         StrokeThickness = selected ? 3 : 2,
         StrokeDashArray = preview ? [4, 3] : null,
         Fill = new SolidColorBrush(selected
@@ -827,9 +826,9 @@ public partial class MainWindow : Window
             : WpfColor.FromArgb(30, 50, 205, 50)),
     };
 
-    private static global::System.Windows.Shapes.Ellipse CreateEllipse(bool preview, bool selected = false) => new()
+    private static Ellipse CreateEllipse(bool preview, bool selected = false) => new()
     {
-        Stroke = preview || selected ? System.Windows.Media.Brushes.DeepSkyBlue : System.Windows.Media.Brushes.LimeGreen,
+        Stroke = preview || selected ? Brushes.DeepSkyBlue : Brushes.LimeGreen,
         StrokeThickness = selected ? 3 : 2,
         StrokeDashArray = preview ? [4, 3] : null,
         Fill = new SolidColorBrush(selected
@@ -837,9 +836,9 @@ public partial class MainWindow : Window
             : WpfColor.FromArgb(30, 50, 205, 50)),
     };
 
-    private static global::System.Windows.Shapes.Ellipse CreatePointMarker(WpfPoint point, System.Windows.Media.Brush stroke, double size)
+    private static Ellipse CreatePointMarker(WpfPoint point, Brush stroke, double size)
     {
-        var ellipse = new global::System.Windows.Shapes.Ellipse
+        var ellipse = new Ellipse
         {
             Width = size,
             Height = size,
@@ -852,13 +851,13 @@ public partial class MainWindow : Window
         return ellipse;
     }
 
-    private static void SetCircleGeometry(global::System.Windows.Shapes.Shape shape, WpfPoint center, WpfPoint edge)
+    private static void SetCircleGeometry(Shape shape, WpfPoint center, WpfPoint edge)
     {
         var radius = (edge - center).Length;
         SetBounds(shape, new Rect(center.X - radius, center.Y - radius, radius * 2, radius * 2));
     }
 
-    private static void SetBounds(global::System.Windows.Shapes.Shape shape, Rect bounds)
+    private static void SetBounds(Shape shape, Rect bounds)
     {
         System.Windows.Controls.Canvas.SetLeft(shape, bounds.X);
         System.Windows.Controls.Canvas.SetTop(shape, bounds.Y);
@@ -893,7 +892,7 @@ public partial class MainWindow : Window
         _ => "도형",
     };
 
-    private static string? ResolveImagePath(string jsonPath, string imagePath)
+    private static string? ResolveImagePath(string jsonPath, string? imagePath)
     {
         if (string.IsNullOrWhiteSpace(imagePath))
         {
